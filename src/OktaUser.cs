@@ -110,4 +110,11 @@ namespace Decisions.Okta
             return tmp;
         }
     }
+
+    public class OktaLoginCredentials
+    {
+        public string Password { get; set; }
+        public string RecoveryAnswer { get; set; }
+        public string RecoveryQuestion { get; set; }
+    }
 }
