@@ -25,8 +25,8 @@ namespace Decisions.Okta
         public OktaUser() { }
 
         /// <summary>
-        /// Requires sdkUser, its Profile, Credentials, Credentials.Password and
-        /// Credentials.RecoveryQuestion to be non-null. Each is dereferenced without a check.
+        /// Requires sdkUser, its Profile and Credentials to be non-null. A user without a password
+        /// or recovery question, such as a federated one, gets null for those credentials.
         /// </summary>
         internal OktaUser(User sdkUser)
         {
@@ -55,9 +55,9 @@ namespace Decisions.Okta
             };
             Credentials = new OktaLoginCredentials
             {
-                Password = sdkUser.Credentials.Password.Value,
-                RecoveryAnswer = sdkUser.Credentials.RecoveryQuestion.Answer,
-                RecoveryQuestion = sdkUser.Credentials.RecoveryQuestion.Question
+                Password = sdkUser.Credentials.Password?.Value,
+                RecoveryAnswer = sdkUser.Credentials.RecoveryQuestion?.Answer,
+                RecoveryQuestion = sdkUser.Credentials.RecoveryQuestion?.Question
             };
         }
     }

@@ -42,6 +42,11 @@ namespace Decisions.Okta.Tests
             var attribute = Assert.Single(user.Profile.CustomAttributes);
             Assert.Equal("department : Sales", attribute.ToString());
             Assert.Equal(new[] { "secret", "Pet?", "Rex" }, new[] { user.Credentials.Password, user.Credentials.RecoveryQuestion, user.Credentials.RecoveryAnswer });
+
+            // A federated user has neither a password nor a recovery question.
+            sdkUser.Credentials = new LoginCredentials();
+            var federated = new OktaUser(sdkUser).Credentials;
+            Assert.Equal(new string[3], new[] { federated.Password, federated.RecoveryQuestion, federated.RecoveryAnswer });
         }
 
         [Fact]
