@@ -322,14 +322,14 @@ namespace Decisions.Okta
 
         /// <summary>
         /// Runs before the settings row is saved and pushes these values into the shared SAML
-        /// settings. It throws whenever the SAML module's settings are missing, even with Enabled
-        /// off, though validation only marks that case as fatal when Enabled is on.
+        /// settings. It throws when the SAML module's settings are missing and Enabled is on, the
+        /// case validation marks as fatal.
         /// </summary>
         public override void BeforeSave()
         {
             base.BeforeSave();
 
-            if (!SamlSettingsFound)
+            if (Enabled && !SamlSettingsFound)
                 throw new InvalidOperationException("SAML Settings not found");
 
             if (Enabled)
@@ -378,10 +378,10 @@ namespace Decisions.Okta
                 SamlSettings.IdentityProviders = providers.ToArray();
                 ModuleSettingsAccessor<SAMLSettings>.SaveSettings();
             }
-            else
+            else if (SamlSettings?.PrimaryIdentityProviderName == OKTA_PROVIDER_NAME)
             {
-                // Restores the snapshot taken on the last enable. If Okta was never enabled, the
-                // fields still hold their defaults, so this writes false, null and false.
+                // Restores the snapshot taken on the last enable, only while Okta is still primary,
+                // so SAML settings that Okta never took over or that were changed since are kept.
                 SamlSettings.Enabled = samlSettingsPrevEnabled;
                 SamlSettings.PrimaryIdentityProviderName = samlSettingsPrevPrimary;
                 SamlSettings.LogSAML = samlSettingsPrevLog;

@@ -131,6 +131,13 @@ namespace Decisions.Okta.Tests
             Assert.False(this.saml.Enabled);
             Assert.Equal("Corporate", this.saml.PrimaryIdentityProviderName);
             Assert.True(this.saml.LogSAML);
+
+            // SAML reconfigured since the disable keeps its settings on the next disabled save.
+            this.saml.Enabled = true;
+            this.saml.PrimaryIdentityProviderName = "Other";
+            ModuleSettingsAccessor<OktaSettings>.SaveSettings();
+            Assert.True(this.saml.Enabled);
+            Assert.Equal("Other", this.saml.PrimaryIdentityProviderName);
         }
 
         [Fact]
@@ -147,10 +154,13 @@ namespace Decisions.Okta.Tests
         }
 
         [Fact]
-        public void SaveWithoutSaml_Throws()
+        public void SaveWithoutSaml_ThrowsOnlyWhenEnabled()
         {
             ModuleSettingsAccessor<SAMLSettings>.Install(null);
+            this.okta.OktaSubdomain = "acme";
 
+            ModuleSettingsAccessor<OktaSettings>.SaveSettings();
+            this.okta.Enabled = true;
             Assert.Throws<InvalidOperationException>(() => ModuleSettingsAccessor<OktaSettings>.SaveSettings());
         }
 
