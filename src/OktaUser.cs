@@ -91,7 +91,7 @@ namespace Decisions.Okta
 
         public UserProfile ConvertToSdkType()
         {
-            var tmp = new UserProfile
+            var sdkProfile = new UserProfile
             {
                 Email = Email,
                 FirstName = FirstName,
@@ -104,10 +104,10 @@ namespace Decisions.Okta
             // Custom attributes are applied after the standard fields, in array order.
             foreach (var customAttribute in CustomAttributes)
             {
-                tmp.SetProperty(customAttribute.Name, customAttribute.Value);
+                sdkProfile.SetProperty(customAttribute.Name, customAttribute.Value);
             }
 
-            return tmp;
+            return sdkProfile;
         }
     }
 
